@@ -1,11 +1,8 @@
 using System;
-using ExpressionsDotNet;
-using LbsDotNet;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Compatibility.OCaml;
 using Microsoft.FSharp.Core;
 using Microsoft.Research.ModellingEngine;
-using ModellingEngineDotNet;
 using FileIo;
 
 namespace FileIo

@@ -1,0 +1,5 @@
+namespace FileIo
+
+module Options =
+  type t = { weak_typing: bool }
+  let default_options = { weak_typing = false }
