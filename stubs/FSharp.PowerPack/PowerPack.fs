@@ -8,10 +8,10 @@ type ArgType =
   static member Int (f: int -> unit) = Arg (true, int >> f)
   static member Float (f: float -> unit) = Arg (true, float >> f)
   static member String (f: string -> unit) = Arg (true, f)
-  member a.Apply (name: string, value: string) =
+  member internal a.Apply (name: string, value: string) =
     let (Arg (_, set)) = a
     try set value with :? System.FormatException -> failwithf "wrong argument '%s'; option '%s' expects a number" value name
-  member a.TakesValue = let (Arg (v, _)) = a in v
+  member internal a.TakesValue = let (Arg (v, _)) = a in v
 
 namespace Microsoft.FSharp.Compatibility.OCaml
 
