@@ -9,10 +9,10 @@ namespace Microsoft.Research.LBS
 {
   public static partial class Main
   {
-    // The progress bucket: the largest multiple of n below f.
-    public static double bx(double f, double n)
+    // The progress bucket: the largest multiple of step below percent.
+    public static double progress_bucket(double percent, double step)
     {
-      return AccumulateUntilLimit(f, n, 0.0);
+      return AccumulateUntilLimit(percent, step, 0.0);
     }
 
     public static string display_simulation_results<a>(Term.t<string, a> sim_term, FSharpList<FSharpList<double>> store, bool std)

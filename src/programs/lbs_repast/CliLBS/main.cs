@@ -773,9 +773,9 @@ namespace Microsoft.Research.LBS
         FSharpFunc<double, Settings.settings<string>>.InvokeFast<FSharpFunc<string, double>, FSharpList<Output.t<string>>, Unit>(output, time, settings, env, dataList);
         double current = time / endtime * 100.0;
         double previous = (time - printinterval) / endtime * 100.0;
-        if (Main.bx(current, step) > Main.bx(previous, step))
+        if (Main.progress_bucket(current, step) > Main.progress_bucket(previous, step))
         {
-          Io.println(": " + Lib.display_float(Main.bx(current, step)) + "% done...");
+          Io.println(": " + Lib.display_float(Main.progress_bucket(current, step)) + "% done...");
         }
         return null;
       }
