@@ -25,7 +25,7 @@ namespace FileIo
         PervasivesModule.close_out(channel);
         result = true;
       }
-      catch (Exception ex)
+      catch (Exception)
       {
         result = false;
       }
@@ -63,7 +63,6 @@ namespace FileIo
     {
       var channel = PervasivesModule.open_in(file_name);
       var fileContents = "";
-      string result;
       try
       {
         while (true)
@@ -76,8 +75,7 @@ namespace FileIo
         if (e is System.IO.EndOfStreamException)
         {
           PervasivesModule.close_in(channel);
-          result = fileContents;
-          return result;
+          return fileContents;
         }
         else
         {
