@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using System.Text;
-using System.Threading;
 using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;
@@ -72,17 +71,16 @@ namespace Microsoft.Research.LBS
 
     internal static void WriteTabbedValue(StringBuilder sb, double f)
     {
-      StringBuilder builder1 = sb.Append("\t" + f);
+      sb.Append("\t" + f);
     }
 
     internal static void WritePointRow(StringBuilder sb, int longest, FSharpList<double> points)
     {
       if (points.TailOrNull != null)
       {
-        FSharpList<double> tupledArg0 = points;
-        double head = tupledArg0.HeadOrDefault;
-        FSharpList<double> tail = tupledArg0.TailOrNull;
-        StringBuilder builder1 = sb.Append(head);
+        double head = points.HeadOrDefault;
+        FSharpList<double> tail = points.TailOrNull;
+        sb.Append(head);
         WriteValueAction writeValue = new WriteValueAction(sb);
         ListModule.Iterate<double>(writeValue, tail);
         Lib.repeat<Unit>(longest - FSharpList<double>.Cons(head, tail).Length, new WriteZeroAction(sb));
@@ -124,10 +122,10 @@ namespace Microsoft.Research.LBS
       string subdir2 = Path.Combine(subdir1, name);
       if (string.Equals(name, "output"))
       {
-        DirectoryInfo directory = Directory.CreateDirectory(subdir1);
+        Directory.CreateDirectory(subdir1);
         return Path.Combine(subdir1, tag + ".tsv");
       } else {
-        DirectoryInfo directory = Directory.CreateDirectory(subdir2);
+        Directory.CreateDirectory(subdir2);
         if (string.Equals(label, ""))
         {
           return Path.Combine(subdir2, tag + ".tsv");
@@ -151,16 +149,14 @@ namespace Microsoft.Research.LBS
       }
       Boolean std = tupled.Item2;
       string mode_tag = tupled.Item1;
-      string str;
+      string iter;
       if (i == null)
       {
-        str = "";
+        iter = "";
       } else {
-        FSharpOption<int> some1 = (FSharpOption<int>)i;
-        int tag = some1.Value;
-        str = tag.ToString();
+        int tag = i.Value;
+        iter = tag.ToString();
       }
-      string iter = str;
       string trial = mode_tag + iter;
       string dir = prepare_files_directories(program, sweep_key, trial);
       if (Io.write_file(dir, display_simulation_results<a>(sim_term, store, std)))
@@ -178,11 +174,7 @@ namespace Microsoft.Research.LBS
       sb.Append("Time");
       for (int i = min; i <= max; i++)
       {
-        string s = species;
-        string t = " = ";
-        string t1 = s + t + i;
-        string t2 = "\t" + t1;
-        sb.Append(t2);
+        sb.Append("\t" + species + " = " + i);
       }
       display_pointstore<a,b>(sb, sim_term, ListModule.Map2<double,double[],FSharpList<double>>(new TimeRowBuilder(), times, store));
       if (Io.write_file(dir, sb.ToString()))
@@ -199,11 +191,7 @@ namespace Microsoft.Research.LBS
         if (total + n >= f)
           return total;
         else{
-          double f1 = f;
-          double n1 = n;
           total = total + n;
-          n = n1;
-          f = f1;
         }
     }
 
@@ -215,9 +203,9 @@ namespace Microsoft.Research.LBS
     internal static void RunSimulations(int simulations, double step, string s, Gui.t g, double endtime, double printinterval, int i)
     {
       Dictionary<string,FSharpRef<FSharpList<FSharpList<double>>>> pointstores = Hashtable.empty<string,FSharpRef<FSharpList<FSharpList<double>>>>() ;  
-      PointstoreOutputterFactory x = new PointstoreOutputterFactory(step, endtime, printinterval, pointstores);
-      Gui.sim tupled = Gui.initialise_simulator(g, x);
-      Simulator.t<string,FileIo.Options.t> simk = tupled.Item;
+      PointstoreOutputterFactory outputters = new PointstoreOutputterFactory(step, endtime, printinterval, pointstores);
+      Gui.sim sim = Gui.initialise_simulator(g, outputters);
+      Simulator.t<string,FileIo.Options.t> simk = sim.Item;
       if (simk.simulator.IsSSA)
       {
         FSharpOption<int> seed = Settings.get_seed<string>(Simulator.get_term<string, FileIo.Options.t>(simk).settings);
@@ -228,15 +216,14 @@ namespace Microsoft.Research.LBS
       Simulator.simulate_sweep<string,FileIo.Options.t>(simk, new FSharpRef< Boolean >(false), CreateSweepWriter<FileIo.Options.t>(simulations,s,i,pointstores));
       watch1.Stop();
       double elapsedTime = watch1.ElapsedMilliseconds / 1000.0;
-      PrintfFormat<FSharpFunc<double,Unit>,TextWriter,Unit,Unit,double> x2 = new PrintfFormat<FSharpFunc<double,Unit>,TextWriter,Unit,Unit,double>("\nTime elapsed during simulation: %f seconds\n");
-      PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<double,Unit>>(Console.Out, x2).Invoke(elapsedTime);
+      PrintfFormat<FSharpFunc<double,Unit>,TextWriter,Unit,Unit,double> elapsed_format = new PrintfFormat<FSharpFunc<double,Unit>,TextWriter,Unit,Unit,double>("\nTime elapsed during simulation: %f seconds\n");
+      PrintfModule.PrintFormatLineToTextWriter<FSharpFunc<double,Unit>>(Console.Out, elapsed_format).Invoke(elapsedTime);
     }
 
     public static void run<a>(Boolean multicore, int simulations, Boolean profile, Main.exports export, double step, a opts, FSharpList<ParseResult.settings_update<string>> settings_updates, string s)
     {
       Gui.t g = Gui_of_file(settings_updates, s);
       {
-        string name = Path.ChangeExtension(s, "");
         FSharpFunc<string, double> env_func = Settings.get_param_env<string>(g.Item.settings);
         double endtime = Expressions.Value.eval(env_func, Settings.get_endtime<string>(g.Item.settings));
         double printinterval = Expressions.Value.eval(env_func, Settings.get_printinterval<string>(g.Item.settings));
@@ -244,8 +231,8 @@ namespace Microsoft.Research.LBS
         FSharpAsync<Unit[]> tasks;
         if (multicore)
         {
-          tasks = FSharpAsync.Parallel<Unit>((IEnumerable<FSharpAsync<Unit>>)(object)ListModule.Map<int, FSharpAsync<Unit>>(new SimulationAsyncFactory(simulations, step, s, g, endtime, printinterval), SeqModule.ToList<int>(Operators.CreateSequence<int>(Operators.OperatorIntrinsics.RangeInt32(1, 1, simulations)))));
-          Unit[] unitArray0 = FSharpAsync.RunSynchronously<Unit[]>(tasks, (FSharpOption<int>)null, (FSharpOption<CancellationToken>)null);
+          tasks = FSharpAsync.Parallel<Unit>(ListModule.Map<int, FSharpAsync<Unit>>(new SimulationAsyncFactory(simulations, step, s, g, endtime, printinterval), SeqModule.ToList<int>(Operators.CreateSequence<int>(Operators.OperatorIntrinsics.RangeInt32(1, 1, simulations)))));
+          FSharpAsync.RunSynchronously<Unit[]>(tasks, null, null);
         } else {
           int j = 1;
           if (simulations >= j)
@@ -258,19 +245,18 @@ namespace Microsoft.Research.LBS
             while (j != simulations + 1);
           }
         }
-        double t2 = Microsoft.FSharp.Compatibility.OCaml.SysModule.time();
         if (export.export_states)
         {
           Io.println("Starting state space computation...");
           double t1 = Microsoft.FSharp.Compatibility.OCaml.SysModule.time();
           Gui.t g1 = Gui.setSimulatorMode(SettingsConstants.sim_mode.NewStochastic(new SettingsConstants.stochastic_sim(SettingsConstants.stoch_alg.JIT)), g);
-          Gui.state_space sso = Gui.analyse(new FSharpRef<Boolean>(false), g1);
-          StatespaceJIT.state_space<string, FileIo.Options.t> ss = sso.Item;
+          Gui.state_space state_space = Gui.analyse(new FSharpRef<Boolean>(false), g1);
+          StatespaceJIT.state_space<string, FileIo.Options.t> ss = state_space.Item;
           FSharpList<StatespaceJIT.state_info<string, FileIo.Options.t>> l = StatespaceJIT.get_state_list<string, FileIo.Options.t>(ss);
-          Tuple<int, int, int> ssexp1 = StatespaceJIT.get_state_space_statistics<string, FileIo.Options.t>(l);
-          int terminalStates = ssexp1.Item2;
-          int totalStates = ssexp1.Item1;
-          int totalTransitions = ssexp1.Item3;
+          Tuple<int, int, int> statistics = StatespaceJIT.get_state_space_statistics<string, FileIo.Options.t>(l);
+          int terminalStates = statistics.Item2;
+          int totalStates = statistics.Item1;
+          int totalTransitions = statistics.Item3;
           double t3 = Microsoft.FSharp.Compatibility.OCaml.SysModule.time();
           Io.println("Number of terminal states: " + terminalStates);
           Io.println("Number of states: " + totalStates);
@@ -287,15 +273,14 @@ namespace Microsoft.Research.LBS
 
     public static Stream read_data_file(string data_dir, string data_file_name)
     {
-      string path1 = Path.Combine(data_dir, data_file_name);
-      string path2;
-      if (path1.EndsWith(".txt"))
+      string path = Path.Combine(data_dir, data_file_name);
+      string data_path;
+      if (path.EndsWith(".txt"))
       {
-        path2 = path1;
+        data_path = path;
       } else {
-        path2 = path1 + ".txt";
+        data_path = path + ".txt";
       }
-      string data_path = path2;
       Io.println("Loading data file: " + data_path);
       return File.OpenRead(data_path);
     }
@@ -304,17 +289,13 @@ namespace Microsoft.Research.LBS
     {
       while (ListModule.Head<FSharpList<FSharpList<double>>>(todo).TailOrNull != null)
       {
-        FSharpList<FSharpList<double>> list1 = ListModule.Map<FSharpList<FSharpList<double>>, FSharpList<double>>(new FirstRowSelector(), todo);
-        FSharpList<FSharpList<FSharpList<double>>> list2 = ListModule.Map<FSharpList<FSharpList<double>>, FSharpList<FSharpList<double>>>(new RestRowsSelector(), todo);
-        IEnumerable<FSharpList<double>> array0 = list1;
+        FSharpList<FSharpList<double>> first_rows = ListModule.Map<FSharpList<FSharpList<double>>, FSharpList<double>>(new FirstRowSelector(), todo);
+        FSharpList<FSharpList<FSharpList<double>>> rest_rows = ListModule.Map<FSharpList<FSharpList<double>>, FSharpList<FSharpList<double>>>(new RestRowsSelector(), todo);
 
-        FSharpFunc<double,string> x = new FloatFormatter();
-        string s1 = Lib.string_of_list<double>(x, "\t", ListModule.Concat<double>(array0));
-        print.Invoke(s1);
+        string line = Lib.string_of_list<double>(new FloatFormatter(), "\t", ListModule.Concat<double>(first_rows));
+        print.Invoke(line);
         print.Invoke(Lib.newline);
-        FSharpFunc<string, Unit> x1 = print;
-        todo = list2;
-        print = x1;
+        todo = rest_rows;
       }
     }
 
@@ -330,17 +311,11 @@ namespace Microsoft.Research.LBS
 
     internal static int NextTrialIndex(string outDir, int trial)
     {
-      string builder, path1, path2;
       while (true)
       {
-        path1 = outDir;
-        path2 = "Trial";
-        builder = trial.ToString();
-        if (Directory.Exists(Path.Combine(path1, path2 + builder + "/")))
+        if (Directory.Exists(Path.Combine(outDir, "Trial" + trial + "/")))
         {
-          path1 = outDir;
           trial = trial + 1;
-          outDir = path1;
         } else {
           break;
         }
@@ -359,37 +334,31 @@ namespace Microsoft.Research.LBS
       string name = Path.GetFileNameWithoutExtension(programFilename);
       string dir = Path.GetDirectoryName(programFilename);
       string subdir1 = Path.Combine(dir, name + "_inference");
-      string subdir = subdir1;
       int num = Main.NextTrialIndex(subdir1, 0);
-      string subdir2 = subdir1;
-      string builder1 = "Trial";
-      string builder2 = num.ToString();
-      string trial = Path.Combine(subdir2, builder1 + builder2 + "/");
-      DirectoryInfo directory = Directory.CreateDirectory(trial);
+      string trial = Path.Combine(subdir1, "Trial" + num + "/");
+      Directory.CreateDirectory(trial);
       Io.println("Loading file: " + programFilename);
       string s = Io.read_file(programFilename);
-      Boolean flag1 = Io.write_file(Path.Combine(trial, Path.GetFileName(programFilename)), s);
+      Io.write_file(Path.Combine(trial, Path.GetFileName(programFilename)), s);
       string outputFile = Path.Combine(trial, "posterior.tsv");
       string log = Path.Combine(trial, "final_out.txt");
       Gui.t g = Gui_of_file(settings_updates, programFilename);
       Term.t<string,FileIo.Options.t> r = g.Item;
-      FSharpFunc<string, Stream> f = new DataFileOpener(dataDir);
+      FSharpFunc<string, Stream> open_data = new DataFileOpener(dataDir);
       FSharpRef<Filzbach.improvement_report<string>> best = new FSharpRef<Filzbach.improvement_report<string>>(new Filzbach.improvement_report<string>(0, System.Double.NegativeInfinity, FSharpList<Filzbach.sim_report<string>>.Empty));
-      FSharpFunc<Tuple<List<double[]>,IEnumerable<SettingsConstants.filzparam>>, Unit> calls = new PosteriorWriter(outputFile);
-      FSharpFunc<Filzbach.improvement_report<string>, Unit> g1 = new ImprovementLogger(best);
-      FSharpRef<string> fsharpRef1 = new FSharpRef<string>("");
-      FSharpFunc<string, Unit> g2 = new LogStringSetter(fsharpRef1);
-      Filzbach.run<string> tupled;
-      Filzbach.run<string> default0 = Filzbach.default_run<string>();
-      tupled = new Filzbach.run<string>(Filzbach.default_run<string>().report_progress, Filzbach.default_run<string>().cancel_req, new NullDisplayReporter(), g1, g2, calls);
+      FSharpFunc<Tuple<List<double[]>,IEnumerable<SettingsConstants.filzparam>>, Unit> write_posterior = new PosteriorWriter(outputFile);
+      FSharpFunc<Filzbach.improvement_report<string>, Unit> log_improvement = new ImprovementLogger(best);
+      FSharpRef<string> log_text = new FSharpRef<string>("");
+      FSharpFunc<string, Unit> set_log = new LogStringSetter(log_text);
+      Filzbach.run<string> callbacks = new Filzbach.run<string>(Filzbach.default_run<string>().report_progress, Filzbach.default_run<string>().cancel_req, new NullDisplayReporter(), log_improvement, set_log, write_posterior);
       if (multicore)
       {
-        Filzbach.run_term_parallel<string,FileIo.Options.t>(r, f, tupled);
+        Filzbach.run_term_parallel<string,FileIo.Options.t>(r, open_data, callbacks);
       } else {
-        Filzbach.run_term<string,FileIo.Options.t>(r, f, tupled);
+        Filzbach.run_term<string,FileIo.Options.t>(r, open_data, callbacks);
       }
       Main.print_best(trial, best.contents);
-      bool flag2 = Io.write_file(log, fsharpRef1.contents);
+      Io.write_file(log, log_text.contents);
     }
 
     [EntryPoint]
@@ -441,25 +410,15 @@ namespace Microsoft.Research.LBS
       }
       
       if (!multicore.contents) {
-        int s = simulations.contents;
-        Boolean b = profile.contents;
-        double d = step.contents;
-        FileIo.Options.t options = opts.contents;
-        FSharpList<ParseResult.settings_update<string>> updates = settings_updates.contents;
-        ListModule.Iterate<String>(new RunFileAction(exports, s, b, d, options, updates), programs.contents);
+        ListModule.Iterate<String>(new RunFileAction(exports, simulations.contents, profile.contents, step.contents, opts.contents, settings_updates.contents), programs.contents);
       } else {
-        FSharpAsync<Unit[]> tasks = FSharpAsync.Parallel<Unit>((IEnumerable<FSharpAsync<Unit>>)(object)ListModule.Map<string, FSharpAsync<Unit>>(new RunFileAsyncFactory(opts, step, profile, simulations, exports, settings_updates), programs.contents));
-        Unit[] unitArray0 = FSharpAsync.RunSynchronously<Unit[]>(tasks, (FSharpOption<int>)null, (FSharpOption<CancellationToken>)null);
+        FSharpAsync<Unit[]> tasks = FSharpAsync.Parallel<Unit>(ListModule.Map<string, FSharpAsync<Unit>>(new RunFileAsyncFactory(opts, step, profile, simulations, exports, settings_updates), programs.contents));
+        FSharpAsync.RunSynchronously<Unit[]>(tasks, null, null);
       }
 
       if (infer.contents)
       {
-        Boolean m = multicore.contents;
-        double d = step.contents;
-        FileIo.Options.t options = opts.contents;
-        FSharpList<ParseResult.settings_update<string>> updates = settings_updates.contents;
-        string dataDir = inferDataDirectory.contents;
-        ListModule.Iterate<String>(new InferenceFileAction(m, d, options, updates, dataDir), programs.contents);
+        ListModule.Iterate<String>(new InferenceFileAction(multicore.contents, step.contents, opts.contents, settings_updates.contents, inferDataDirectory.contents), programs.contents);
       }
 
       return 0;
@@ -1138,7 +1097,7 @@ namespace Microsoft.Research.LBS
         FSharpList<string> columns = FSharpList<string>.Cons("iteration", FSharpList<string>.Cons("likelihood", SeqModule.ToList<string>(names)));
         string header = SeqModule.Reduce<string>(new HeaderJoiner(), columns);
         StringBuilder result = SeqModule.Fold<double[], StringBuilder>(new SampleRowFolder(sb), sb.Append(header), samples);
-        bool written = Io.write_file(posteriorFilename, result.ToString());
+        Io.write_file(posteriorFilename, result.ToString());
         return null;
       }
     }
@@ -1219,7 +1178,7 @@ namespace Microsoft.Research.LBS
         {
           return 1;
         }
-        return item.CompareTo((object)obj.item, LanguagePrimitives.GenericComparer);
+        return item.CompareTo(obj.item, LanguagePrimitives.GenericComparer);
       }
 
       public int CompareTo(object obj)
@@ -1234,7 +1193,7 @@ namespace Microsoft.Research.LBS
         {
           return 1;
         }
-        return item.CompareTo((object)other.item, comp);
+        return item.CompareTo(other.item, comp);
       }
 
       public int GetHashCode(System.Collections.IEqualityComparer comp)
@@ -1254,7 +1213,7 @@ namespace Microsoft.Research.LBS
         {
           return false;
         }
-        return item.Equals((object)other.item, comp);
+        return item.Equals(other.item, comp);
       }
 
       public bool Equals(Main.argspec obj)
